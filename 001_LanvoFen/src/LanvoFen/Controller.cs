@@ -914,7 +914,7 @@ namespace LanvoFen
             mciSendString("close cdaudio", null, 0, IntPtr.Zero);
         }
 
-        private static string GetVolumeLabel(string volumeName)
+        internal static string GetVolumeLabel(string volumeName)
         {
             string vsn = "";
             // If several drives match, the last one wins. An empty result means no disc with that

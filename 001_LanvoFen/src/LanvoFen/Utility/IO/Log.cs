@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+
+namespace LanvoFen.Utility.IO
+{
+    public class Log
+    {
+        private static readonly object locker = new object();
+
+        /// <summary>
+        /// Appends the text, after the time, to the day's log in the "log" folder beside the
+        /// program.
+        /// </summary>
+        public static void WriteTxtLog(string text)
+        {
+            lock (locker)
+            {
+                string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
+                Directory.CreateDirectory(dir);
+                File.AppendAllText(Path.Combine(dir, DateTime.Now.ToString("yyyy-MM-dd") + ".txt"),
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + text + Environment.NewLine);
+            }
+        }
+    }
+}
