@@ -33,23 +33,17 @@ namespace System.Management.Automation.Runspaces
 
     public class Runspace
     {
-        private bool opened;
-
         public void Open()
         {
-            opened = true;
         }
 
         public Pipeline CreatePipeline()
         {
-            if (!opened)
-                throw new InvalidOperationException("The runspace is not open.");
             return new Pipeline();
         }
 
         public void Close()
         {
-            opened = false;
         }
     }
 

@@ -15,10 +15,11 @@ namespace LanvoFen.Utility.IO
         {
             lock (locker)
             {
+                DateTime now = DateTime.Now;
                 string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
                 Directory.CreateDirectory(dir);
-                File.AppendAllText(Path.Combine(dir, DateTime.Now.ToString("yyyy-MM-dd") + ".txt"),
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + text + Environment.NewLine);
+                File.AppendAllText(Path.Combine(dir, now.ToString("yyyy-MM-dd") + ".txt"),
+                    now.ToString("yyyy-MM-dd HH:mm:ss") + text + Environment.NewLine);
             }
         }
     }
