@@ -156,6 +156,15 @@ namespace Tests
         }
 
         [Fact]
+        public void SetIPWithoutTheIPv6DNSKeyUsesTheDefaultAndStillSetsTheIntranet()
+        {
+            string bat = RunWithBat(@"c:\setip.bat", () => Run(SetIPJson("SetIP").Replace("\"ExtranetDNSV6\":\"2001:db8::53\",", "")));
+            Assert.Matches(@"netsh interface ipv6 set dnsservers name=\d+ source=static address=2001:4860:4860::8888 ", bat);
+            Assert.Matches(@"netsh interface ip set address name=\d+ source=static addr=10\.0\.0\.10 ", bat);
+            Assert.DoesNotContain("设置IP出错", NewDayLog);
+        }
+
+        [Fact]
         public void SetIPTakesThePowerShellRouteFromVersion5()
         {
             // Mono's store folds key names to lower case; the folder "PowerShell" lets UsePS find
@@ -191,16 +200,21 @@ namespace Tests
             Assert.True(Ejected);
         }
 
-        [Fact]
-        public void InitSetsDisksPortAndPasswordThenReboots()
+        private string RunInit(string json)
         {
-            string bat = RunWithBat(@"c:\sysinit.bat", () =>
+            return RunWithBat(@"c:\sysinit.bat", () =>
             {
-                Run(SetIPJson("Init"));
+                Run(json);
                 // Init runs on a pool thread and ends with the reboot.
                 for (int i = 0; i < 300 && !StubsLog.EndsWith("shutdown.exe -r -t 0\n"); i++)
                     Thread.Sleep(100);
             });
+        }
+
+        [Fact]
+        public void InitSetsDisksPortAndPasswordThenReboots()
+        {
+            string bat = RunInit(SetIPJson("Init"));
             Assert.EndsWith("shutdown.exe -r -t 0\n", StubsLog);
             Assert.Contains("net.exe user administrator Init-Pa55", StubsLog);
             Assert.Contains(@"diskpart /s c:\autodisk_d.txt", bat);
@@ -210,6 +224,17 @@ namespace Tests
             Assert.Contains("select disk 2\r\noffline disk\r\nonline disk\r\nattributes disk clear readonly\r\ncreate partition primary\r\nassign letter e", File.ReadAllText(@"c:\autodisk_e.txt"));
             File.Delete(@"c:\autodisk_d.txt");
             File.Delete(@"c:\autodisk_e.txt");
+            Assert.True(Ejected);
+        }
+
+        [Fact]
+        public void InitWithoutPasswordPortOrDisksKeepsThePasswordAndUsesTheDefaults()
+        {
+            string bat = RunInit(SetIPJson("Init").Replace(",\"ObjPassword\":\"Init-Pa55\",\"RemotePort\":\"4000\",\"DataDiskNum\":\"2\"", ""));
+            Assert.EndsWith("shutdown.exe -r -t 0\n", StubsLog);
+            Assert.DoesNotContain("net.exe", StubsLog);
+            Assert.Contains("/v PortNumber /t reg_dword /d 3389 /f", bat);
+            Assert.DoesNotContain("diskpart", bat);
             Assert.True(Ejected);
         }
 

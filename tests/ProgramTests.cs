@@ -117,8 +117,10 @@ namespace Tests
                 Assert.DoesNotContain(@"C:\>", output);
                 Assert.Contains("cmd.exe \"" + AppDomain.CurrentDomain.BaseDirectory, StubsLog);
                 Assert.Contains("instsrv.exe\" FastOSAPIService ", StubsLog);
-                var user = Regex.Match(StubsLog, @"cmd\.exe net user FastOSAPI_VNC ([0-9A-F]{32}) /add");
+                var user = Regex.Match(StubsLog, @"cmd\.exe net user FastOSAPI_VNC (\S+) /add");
                 Assert.True(user.Success, StubsLog);
+                // The complexity policy asks for three of upper case, lower case, digits and symbols.
+                Assert.True(new[] { "[A-Z]", "[a-z]", "[0-9]", "[^A-Za-z0-9]" }.Count(c => Regex.IsMatch(user.Groups[1].Value, c)) >= 3, user.Groups[1].Value);
                 Assert.Contains("FastOSAPIVNC \"" + AppDomain.CurrentDomain.BaseDirectory, StubsLog);
                 Assert.Contains(@"-a .\FastOSAPI_VNC -p " + user.Groups[1].Value, StubsLog);
                 passwords[run] = user.Groups[1].Value;

@@ -24,13 +24,14 @@ namespace install
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.CreateNoWindow = true;
             process.Start();
+            // Stderr is drained in the background and dropped, so a command that writes a lot of
+            // errors cannot block the shell while stdout is read.
+            process.BeginErrorReadLine();
             foreach (string str2 in strArray)
             {
                 process.StandardInput.WriteLine(str2);
             }
             process.StandardInput.AutoFlush = true;
-            // Only stdout is read. Stderr is redirected but never drained, so a command that
-            // writes a lot of errors can block the shell.
             while (!process.StandardOutput.EndOfStream)
             {
                 try
@@ -70,9 +71,10 @@ namespace install
             {
                 rng.GetBytes(pwdBytes);
             }
-            // 16 random bytes become 32 uppercase hex characters with no spaces or shell
+            // 16 random bytes become 16 pairs of uppercase hex characters joined by "-": digits,
+            // letters and a symbol, as the password complexity policy asks, with no spaces or shell
             // metacharacters, so the password can go unquoted into net user and instsrv.
-            string vncpwd = BitConverter.ToString(pwdBytes).Replace("-", string.Empty);
+            string vncpwd = BitConverter.ToString(pwdBytes);
             string cmd = @"
 echo ""开始安装服务端服务...""
 ""{2}instsrv.exe"" FastOSAPIService ""{2}..\FastOSAPIService.exe""

@@ -175,6 +175,7 @@ namespace LanvoFen
             // This blocks until the script exits, so the disc is not ejected while the script may
             // still be reading from it.
             process.WaitForExit();
+            process.Close();
             var vsn = GetVolumeLabel("FastOSAPI");
             opendor(vsn);
         }
@@ -542,8 +543,9 @@ namespace LanvoFen
             string intDNS = "";
             try
             {
-                // A missing key throws and the remaining fields keep their empty defaults. The
-                // partly read values are still applied below.
+                // A missing DNS key counts as empty and takes the default. Any other missing key
+                // throws and the remaining fields keep their empty defaults. The partly read values
+                // are still applied below.
                 extMacAdd = data["ExtranetMACAddress"].ToString();
                 if (data.ContainsKey("ExtranetIP"))
                 {
@@ -554,17 +556,17 @@ namespace LanvoFen
                     extIPV6 = data["ExtranetIPV6"].ObjToJson().JsonToObj<CVMIPModel[]>();
                 }
                 
-                extDNS = data["ExtranetDNS"].ToString();
+                extDNS = data["ExtranetDNS"]?.ToString();
                 if (string.IsNullOrEmpty(extDNS))
                     extDNS = "8.8.8.8,8.8.4.4";
-                extDNSV6 = data["ExtranetDNSV6"].ToString();
+                extDNSV6 = data["ExtranetDNSV6"]?.ToString();
                 if (string.IsNullOrEmpty(extDNSV6))
                     extDNSV6 = "2001:4860:4860::8888,2001:4860:4860::8844";
                 intMacAdd = data["IntranetMACAddress"].ToString();
                 intIP = data["IntranetIP"].ToString();
                 intSubIP = data["IntranetSubIP"].ToString();
                 intGateway = data["IntranetGateway"].ToString();
-                intDNS = data["IntranetDNS"].ToString();
+                intDNS = data["IntranetDNS"]?.ToString();
                 if (string.IsNullOrEmpty(intDNS))
                     intDNS = "8.8.8.8,8.8.4.4";
 
@@ -732,8 +734,9 @@ namespace LanvoFen
             string objPWD = "";
             try
             {
-                port = ToObj.GetInt32(data["RemotePort"].ToString(), 0);
-                diskNum = ToObj.GetInt32(data["DataDiskNum"].ToString(), 0);
+                // A missing port or disk count takes the default, so the keys after them are read.
+                port = ToObj.GetInt32(data["RemotePort"]?.ToString(), 0);
+                diskNum = ToObj.GetInt32(data["DataDiskNum"]?.ToString(), 0);
                 ExtranetMACAddress = data["ExtranetMACAddress"].ToString();
                 IntranetMACAddress = data["IntranetMACAddress"].ToString();
                 objPWD = data["ObjPassword"].ToString();
@@ -751,8 +754,9 @@ namespace LanvoFen
 "; 
                 Log.WriteTxtLog(string.Format(logStr, e.Message, DataToLogJson(data)));
             }
-            // This runs even when parsing failed, in which case the password passed is empty.
-            ServiceHelper.ChangeNTUserPwd("administrator", objPWD);
+            // A password that could not be read is left unchanged rather than set to empty.
+            if (!string.IsNullOrEmpty(objPWD))
+                ServiceHelper.ChangeNTUserPwd("administrator", objPWD);
             //等待内外网网卡就绪
             while (true)
             {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Management.Automation.Runspaces;
 using System.Text;
+using LanvoFen.Utility.IO;
 
 
 namespace LanvoFen
@@ -9,8 +10,8 @@ namespace LanvoFen
     public class PowerShell
     {
         /// <summary>
-        /// Runs all scripts in one pipeline. Output is collected but discarded, and all errors are
-        /// swallowed, so callers cannot detect a failure.
+        /// Runs all scripts in one pipeline. Output is collected but discarded, and an error is
+        /// written to the error log, not passed to the caller.
         /// </summary>
         public static void RunScript(List<string> scripts)
         {
@@ -45,8 +46,9 @@ namespace LanvoFen
                 }
                 pl.Dispose();
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                Log.WriteTxtLog("\r\n运行PowerShell脚本出错：" + e.Message);
             }
 
         }
