@@ -15,7 +15,7 @@ namespace install
         {
             // Splits on CRLF only and keeps at most 100 pieces, so a longer script leaves
             // everything from line 100 on joined in the last piece.
-            string[] strArray = cmd.Split(new string[] { "\r\n" }, 100, StringSplitOptions.None);
+            string[] cmdLines = cmd.Split(new string[] { "\r\n" }, 100, StringSplitOptions.None);
             System.Diagnostics.Process process = new System.Diagnostics.Process();
             process.StartInfo.FileName = "cmd.exe";
             process.StartInfo.UseShellExecute = false;
@@ -27,9 +27,9 @@ namespace install
             // Stderr is drained in the background and dropped, so a command that writes a lot of
             // errors cannot block the shell while stdout is read.
             process.BeginErrorReadLine();
-            foreach (string str2 in strArray)
+            foreach (string cmdLine in cmdLines)
             {
-                process.StandardInput.WriteLine(str2);
+                process.StandardInput.WriteLine(cmdLine);
             }
             process.StandardInput.AutoFlush = true;
             while (!process.StandardOutput.EndOfStream)
