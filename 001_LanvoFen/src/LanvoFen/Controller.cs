@@ -170,7 +170,7 @@ namespace LanvoFen
             process.StartInfo.WorkingDirectory = driver + "\\";
             process.StartInfo.FileName = targetPath;
             // The script always receives the literal argument "10".
-            process.StartInfo.Arguments = string.Format("10");
+            process.StartInfo.Arguments = "10";
             process.Start();
             // This blocks until the script exits, so the disc is not ejected while the script may
             // still be reading from it.
@@ -288,7 +288,6 @@ namespace LanvoFen
         {            
             string strValues = "";
             //building sNetwordAdapterSetting
-            NetworkInterface[] networks = NetworkInterface.GetAllNetworkInterfaces();
             ManagementClass wmiMC = new ManagementClass("Win32_NetworkAdapter");
             ManagementObjectCollection wmiMOC = wmiMC.GetInstances();
             foreach (var wmiMO in wmiMOC)
@@ -306,12 +305,10 @@ namespace LanvoFen
                 if (wmiMO["MACAddress"].ToString().Replace(":", "").ToLower().Equals(ExtranetMACAddress.Replace(":", "").ToLower())) //找到外网IP的网卡
                 {
                     //先重设IP
-                    string strValue;
                     // Resets the adapter to DHCP, clears its IPv6 state and bounces it, so that
                     // the static settings below replace the old ones rather than add to them.
-                    string strValueV6 = "netsh interface ip set address {0} dhcp\r\nnetsh interface ipv6 reset interface={0}\r\nnetsh interface set interface \"{1}\" disabled\r\nnetsh interface set interface \"{1}\" enabled\r\n";
-                    strValueV6 = string.Format(strValueV6, Index, ConnectName);
-                    strValue = strValueV6;
+                    string strValue = "netsh interface ip set address {0} dhcp\r\nnetsh interface ipv6 reset interface={0}\r\nnetsh interface set interface \"{1}\" disabled\r\nnetsh interface set interface \"{1}\" enabled\r\n";
+                    strValue = string.Format(strValue, Index, ConnectName);
                     strValues += strValue;
 
                     if (ExtranetIP.Length > 0)
@@ -384,7 +381,7 @@ namespace LanvoFen
                     strValues += strValue;
 
                     //设置DNS
-                    string[] DNS = (IntranetDNS).Split(',');
+                    string[] DNS = IntranetDNS.Split(',');
                     strValue = "netsh interface ip set dns name={0} source=static addr=" + DNS[0] + " register=primary validate=no" + Environment.NewLine;
                     if (DNS.Length > 1)
                     {
@@ -404,7 +401,7 @@ namespace LanvoFen
             string errMSG = "";
             // The output is captured but not checked. Failures of individual netsh commands are
             // not reported.
-            string r = ExcuteBatFile(@"c:\setip.bat", ref errMSG);
+            ExcuteBatFile(@"c:\setip.bat", ref errMSG);
             if (System.IO.File.Exists(@"c:\setip.bat"))
             {
                 try
@@ -513,7 +510,7 @@ namespace LanvoFen
                     //再设置指定的IP        
                     strValues.Add("New-NetIPAddress -InterfaceIndex " + Index + " -IPAddress " + IntranetIP + " -PrefixLength " + calcNetMaskInt(IntranetSubIP));
                     //设置DNS
-                    string[] DNS = (IntranetDNS).Split(',');
+                    string[] DNS = IntranetDNS.Split(',');
                     strValues.Add("Set-DnsClientServerAddress -InterfaceIndex " + Index + " -ServerAddress(\""+ string.Join("\",\"", DNS)+"\")");
                 }
             }
@@ -679,7 +676,7 @@ namespace LanvoFen
             ";
             System.IO.File.WriteAllText(@"c:\setport.bat", CmdSetPort, Encoding.Default);
             string errMSG = "";
-            string r = ExcuteBatFile(@"c:\setport.bat", ref errMSG);
+            ExcuteBatFile(@"c:\setport.bat", ref errMSG);
             if (System.IO.File.Exists(@"c:\setport.bat"))
             {
                 try
@@ -799,7 +796,7 @@ namespace LanvoFen
             System.IO.File.WriteAllText(@"c:\sysinit.bat", CmdSetPort, Encoding.Default);
             //系统适配
             string errMSG="";
-            string r = ExcuteBatFile(@"c:\sysinit.bat", ref errMSG);
+            ExcuteBatFile(@"c:\sysinit.bat", ref errMSG);
             if (System.IO.File.Exists(@"c:\sysinit.bat"))
             {
                 try
